@@ -1015,7 +1015,7 @@ public class TaskOrchestrator : IDisposable
                     // Tries to keep about 10% of the memory free; if that fails, further starts
                     // wait for running tasks, but a task is still started when none are running.
                     var sufficientMemoryTriedToBeFreed =
-                        _memoryManager.TryFreeMemory((int)(_memoryManager.MaxMemorySize * (1.0 - LowMemoryModeThreshold)), cancellableDataUnreservedOnly: true);
+                        _memoryManager.TryFreeMemory((int)(_memoryManager.MaxMemorySize * (1.0 - LowMemoryModeThreshold)), noWait: true);
                     if ((!sufficientMemoryTriedToBeFreed) && (_runningTasks.Count > 0))
                     {
                         cannotExecute = true;

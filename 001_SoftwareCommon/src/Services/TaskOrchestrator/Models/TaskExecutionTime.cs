@@ -64,7 +64,7 @@ public record TaskExecutionTime : IComparable<TaskExecutionTime>
         _priority = parent.Priority;
         // The child's path is the parent's path with childIndex appended, so parent [5] with index
         // 2 gives [5, 2]. The result is a new list rather than a change to the parent's.
-        _timeComponents = parent.TimeComponents.AsImmutableList().Add(childIndex);
+        _timeComponents = new(parent.TimeComponents.AsImmutableList().Add(childIndex));
     }
 
 
