@@ -1,15 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using PostProcessing.UI;
 using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.PathManager;
 using SoftwareCommon.Services.PermissionManager;
 using SoftwareCommon.Services.Prompt;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Services.SettingsManager;
+using SoftwareCommon.Services.TaskOrchestrator;
 using SoftwareCommon.UI.EULAPopup;
 using SoftwareCommon.Utilities;
 
@@ -147,7 +152,20 @@ namespace PostProcessing
 
             LoadPermissions();
 
-            var appServices = new AppServices(SettingsManager, PromptService, _permissionManager);
+            var pathManager = new PathManager(ApplicationName, Assembly.GetExecutingAssembly().GetName().Version);
+            var logManager = new NLogManager(pathManager.AppLogsDirectory);
+
+            var conversionError = SettingsConversionManager.Convert(SettingsDirectory, logManager);
+            if (!string.IsNullOrEmpty(conversionError))
+            {
+                Crash(conversionError);
+                return;
+            }
+
+            // The cache may use the memory the machine has.
+            var memoryManager = new MemoryManager(logManager, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes);
+            var appServices = new AppServices(pathManager, SettingsManager, PromptService, logManager, _permissionManager,
+                memoryManager, new TaskOrchestrator(memoryManager));
 
             _postProcessingViewModel = new PostProcessingViewModel(appServices);
             
@@ -194,6 +212,7 @@ namespace PostProcessing
                         $"Exception: {exception.Message}\r\n" +
                         $"Debug information:\r\n{exception}\r\n";
 
+            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
             if (!File.Exists(fileName))
             {
                 File.WriteAllText(fileName, text);
