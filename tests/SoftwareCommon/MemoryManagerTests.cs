@@ -12,8 +12,11 @@ public class MemoryManagerTests
 {
     private record DataId(int Value) : BaseUniqueId;
 
-    private static MemoryManager CreateManager(long maxMemorySize) =>
-        new(new NLogManager(TestEnvironment.NewDirectory()), maxMemorySize, 0, 0);
+    private static MemoryManager CreateManager(long maxMemorySize, long reservedSize = 0) =>
+        new(new NLogManager(TestEnvironment.NewDirectory()), maxMemorySize, reservedSize, reservedSize);
+
+    private static IImmutableDictionary<DataOwnerKey, TaskExecutionTime?> Owners(params (string Key, TaskExecutionTime? Time)[] owners) =>
+        owners.ToImmutableDictionary(owner => (DataOwnerKey)owner.Key, owner => owner.Time);
 
     [Fact]
     public void DiskBackedArrayIsMovedOutUnderPressureAndReservedBackWithItsContents()
@@ -43,5 +46,104 @@ public class MemoryManagerTests
         Assert.Equal(400, size);
         Assert.Equal(0, manager.CurrentDiskCacheSize);
         Assert.False(manager.HasData(otherId));
+    }
+
+    [Fact]
+    public void ReleasedBufferIsReusedForARequestItFits_ButNotWhenItIsTooLarge()
+    {
+        using var manager = CreateManager(1 << 20, 1 << 19);
+
+        Assert.True(manager.AllocateBuffer(1000, out var first, out var firstId));
+        manager.ReleaseBuffer(firstId);
+
+        Assert.True(manager.AllocateBuffer(700, out var reused, out var reusedId, zeroed: true));
+        Assert.Same(first, reused);
+        Assert.Equal(firstId, reusedId);
+        Assert.Equal(1000, manager.CurrentBufferCacheSize);
+        manager.ReleaseBuffer(reusedId);
+
+        // 1000 bytes is not under 1.5 times a 600-byte request.
+        Assert.True(manager.AllocateBuffer(600, out var fresh, out var freshId));
+        Assert.NotSame(first, fresh);
+        Assert.NotEqual(firstId, freshId);
+        Assert.Equal(600, fresh!.Length);
+        Assert.Equal(1600, manager.CurrentBufferCacheSize);
+    }
+
+    [Fact]
+    public void CachedDataIsStoredReservedReleasedAndReadBack()
+    {
+        using var manager = CreateManager(1 << 20, 1 << 19);
+        var id = new DataId(1);
+        var data = new object();
+
+        manager.AllocateData(id, 100);
+        Assert.False(manager.HasData(id));
+        manager.StoreData(id, data, Owners(("viewer", null)));
+        manager.ReserveData(id, "exporter");
+        manager.ReleaseData(id, "viewer");
+        manager.ReleaseData(id, "exporter");
+
+        // Default data stays cached without owners while there is room.
+        Assert.Same(data, manager.GetData(id, out var size, out var behavior));
+        Assert.Equal((100, CacheBehavior.Default), (size, behavior));
+        Assert.Equal(100, manager.CurrentStandardCacheSize);
+        Assert.Throws<InvalidOperationException>(() => manager.StoreData(id, data, Owners()));
+        Assert.Throws<InvalidOperationException>(() => manager.StoreData(new DataId(2), data, Owners()));
+    }
+
+    [Fact]
+    public void DropAsapDataIsFreedWithItsLastOwner()
+    {
+        using var manager = CreateManager(1 << 20, 1 << 19);
+        var id = new DataId(1);
+        manager.AllocateData(id, 100, CacheBehavior.DropAsap);
+        manager.StoreData(id, "pixels", Owners(("viewer", null), ("exporter", null)));
+
+        manager.ReleaseData(id, "viewer");
+        Assert.True(manager.HasData(id));
+
+        manager.ReleaseData(id, "exporter");
+        Assert.False(manager.HasData(id));
+        Assert.Equal(0, manager.CurrentStandardCacheSize);
+    }
+
+    [Fact]
+    public void EvictionUnderASmallBudgetDropsTheDataNeededLatestAndNamesIt()
+    {
+        using var manager = CreateManager(1000);
+        var evicted = new List<BaseUniqueId>();
+        manager.ReservedDataEvicted += (_, ids) => evicted.AddRange(ids);
+        var soon = new DataId(1);
+        var later = new DataId(2);
+        manager.AllocateData(soon, 400);
+        manager.StoreData(soon, "soon", Owners(("task", new TaskExecutionTime(TaskPriority.Low, 1))));
+        manager.AllocateData(later, 400);
+        manager.StoreData(later, "later", Owners(("task", new TaskExecutionTime(TaskPriority.Low, 2))));
+        var versionBefore = manager.ModifiedVersion;
+
+        manager.AllocateData(new DataId(3), 300);
+
+        Assert.Equal([later], evicted);
+        Assert.True(manager.HasData(soon));
+        Assert.False(manager.HasData(later));
+        Assert.Equal(700, manager.CurrentStandardCacheSize);
+        Assert.True(manager.ModifiedVersion > versionBefore);
+    }
+
+    [Fact]
+    public void ReleaseThreadResourcesDropsUnstoredDataAndFreesTheThreadsBuffers()
+    {
+        using var manager = CreateManager(1 << 20, 1 << 19);
+        var unstored = new DataId(1);
+        manager.AllocateData(unstored, 100);
+        manager.AllocateBuffer(64, out var buffer, out var bufferId);
+
+        manager.ReleaseThreadResources();
+
+        Assert.False(manager.HasData(unstored));
+        Assert.Equal(0, manager.CurrentStandardCacheSize);
+        manager.AllocateBuffer(64, out var again, out _);
+        Assert.Same(buffer, again);
     }
 }

@@ -347,8 +347,9 @@ public class TaskOrchestrator : IDisposable
     }
 
     /// <summary>
-    /// Used only when the sorted queue is empty, and stops after MaxThreadCount successful moves,
-    /// since more could not start at once.
+    /// Runs at the start of every scheduling round, highest priority first, so a backlog task is
+    /// never passed by queued tasks of a lower priority. Stops after MaxThreadCount successful
+    /// moves, since more could not start at once.
     /// </summary>
     private void MoveFirstBacklogTasks()
     {
@@ -970,13 +971,10 @@ public class TaskOrchestrator : IDisposable
                 return;
             }
 
+            MoveFirstBacklogTasks();
             if (_pendingTasksQueue.Sum(q => q.Value.Count) == 0)
             {
-                MoveFirstBacklogTasks();
-                if (_pendingTasksQueue.Sum(q => q.Value.Count) == 0)
-                {
-                    break;
-                }
+                break;
             }
 
             done = false;
