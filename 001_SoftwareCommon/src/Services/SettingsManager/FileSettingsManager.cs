@@ -21,21 +21,9 @@ public class FileSettingsManager : ISettingsManager
 
     public string LoadSettings<T>(string filePath, out T settings, bool ignoreMissingSettings = false) where T : ISettings
     {
-        settings = default!;
-        try
-        {
-            var error = ReadSettings(filePath, File.ReadAllText(filePath), typeof(T), ignoreMissingSettings, out var loaded);
-            if (error.Length == 0)
-            {
-                settings = (T)loaded!;
-            }
-
-            return error;
-        }
-        catch (Exception ex)
-        {
-            return ex.Message;
-        }
+        var error = Load(filePath, typeof(T), null, null, ignoreMissingSettings, out var loaded);
+        settings = error.Length == 0 ? (T)loaded! : default!;
+        return error;
     }
 
     public string SaveSettings<T>(string filePath, T settings, bool keepOld = false) where T : ISettings
@@ -75,77 +63,61 @@ public class FileSettingsManager : ISettingsManager
         UserSettingsConversionManager? conversionManager = null, ILogManager? logManager = null,
         bool ignoreMissingSettings = false) where T : IUserSettings
     {
-        settings = default!;
-        try
-        {
-            var error = ReadUserSettingsText(filePath, conversionManager, logManager, out var text);
-            if (error.Length == 0)
-            {
-                error = ReadSettings(filePath, text, typeof(T), ignoreMissingSettings, out var loaded);
-                if (error.Length == 0)
-                {
-                    settings = (T)loaded!;
-                }
-            }
-
-            return error;
-        }
-        catch (Exception ex)
-        {
-            return ex.Message;
-        }
+        var error = Load(filePath, typeof(T), conversionManager, logManager, ignoreMissingSettings, out var loaded);
+        settings = error.Length == 0 ? (T)loaded! : default!;
+        return error;
     }
 
     public string LoadUserSettingsList<T>(string filePath, IUserSettingsList<T> userSettingsList,
         UserSettingsConversionManager? conversionManager = null, ILogManager? logManager = null,
         bool ignoreMissingSettings = false) where T : UserSettingsItem
     {
+        var error = Load(filePath, userSettingsList.GetType(), conversionManager, logManager, ignoreMissingSettings, out var loaded);
+        if (error.Length == 0)
+        {
+            userSettingsList.Items.Clear();
+            userSettingsList.Items.AddRange(((IUserSettingsList<T>)loaded!).Items);
+        }
+
+        return error;
+    }
+
+    /// <summary>
+    /// Reads the file into the given type, after bringing its text up to date when a conversion
+    /// manager is given: a converted text is written back to the file, after the original was kept
+    /// as a backup copy.
+    /// </summary>
+    private static string Load(string filePath, Type type, UserSettingsConversionManager? conversionManager,
+        ILogManager? logManager, bool ignoreMissingSettings, out ISettings? settings)
+    {
+        settings = null;
         try
         {
-            var error = ReadUserSettingsText(filePath, conversionManager, logManager, out var text);
-            if (error.Length == 0)
+            var text = File.ReadAllText(filePath);
+            if (conversionManager != null)
             {
-                error = ReadSettings(filePath, text, userSettingsList.GetType(), ignoreMissingSettings, out var loaded);
-                if (error.Length == 0)
+                var error = conversionManager.Convert(text, out var convertedText, logManager);
+                if (error.Length != 0)
                 {
-                    userSettingsList.Items.Clear();
-                    userSettingsList.Items.AddRange(((IUserSettingsList<T>)loaded!).Items);
+                    return error;
+                }
+
+                if (convertedText != text)
+                {
+                    var backupFilePath = GetUniqueFilePath(filePath, "backup");
+                    File.Copy(filePath, backupFilePath);
+                    File.WriteAllText(filePath, convertedText);
+                    logManager?.Info($"Converted the user settings '{filePath}', the original is kept as '{backupFilePath}'.");
+                    text = convertedText;
                 }
             }
 
-            return error;
+            return ReadSettings(filePath, text, type, ignoreMissingSettings, out settings);
         }
         catch (Exception ex)
         {
             return ex.Message;
         }
-    }
-
-    /// <summary>
-    /// Reads the file's text and brings it up to date through the conversion manager. A converted
-    /// text is written back to the file, after the original was kept as a backup copy.
-    /// </summary>
-    private static string ReadUserSettingsText(string filePath, UserSettingsConversionManager? conversionManager,
-        ILogManager? logManager, out string text)
-    {
-        text = File.ReadAllText(filePath);
-        if (conversionManager == null)
-        {
-            return string.Empty;
-        }
-
-        var error = conversionManager.Convert(text, out var convertedText, logManager);
-        if (error.Length != 0 || convertedText == text)
-        {
-            return error;
-        }
-
-        var backupFilePath = GetUniqueFilePath(filePath, "backup");
-        File.Copy(filePath, backupFilePath);
-        File.WriteAllText(filePath, convertedText);
-        logManager?.Info($"Converted the user settings '{filePath}', the original is kept as '{backupFilePath}'.");
-        text = convertedText;
-        return string.Empty;
     }
 
     /// <summary>
