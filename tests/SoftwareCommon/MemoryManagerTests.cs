@@ -12,6 +12,16 @@ public class MemoryManagerTests
 {
     private record DataId(int Value) : BaseUniqueId;
 
+    private struct Pixel
+    {
+        public int Value;
+        public double Weight;
+    }
+
+    private record Frame(int Index);
+
+    private sealed record ColorFrame(int Index, double Gain) : Frame(Index);
+
     private static MemoryManager CreateManager(long maxMemorySize, long reservedSize = 0) =>
         new(new NLogManager(TestEnvironment.NewDirectory()), maxMemorySize, reservedSize, reservedSize);
 
@@ -49,6 +59,46 @@ public class MemoryManagerTests
     }
 
     [Fact]
+    public void DiskBackedStructAndDerivedRecordComeBackWithAllTheirFields()
+    {
+        using var manager = CreateManager(1000);
+        var pixelId = new DataId(1);
+        var frameId = new DataId(2);
+        manager.AllocateData(pixelId, 100, CacheBehavior.DiskBacked);
+        manager.StoreData(pixelId, new Pixel { Value = 3, Weight = 0.5 }, Owners(("reader", new TaskExecutionTime(TaskPriority.Low, 1))));
+        manager.AllocateData(frameId, 100, CacheBehavior.DiskBacked);
+        manager.StoreData(frameId, new ColorFrame(4, 1.5), Owners(("reader", new TaskExecutionTime(TaskPriority.Low, 2))));
+        manager.AllocateData(new DataId(3), 900);
+        manager.StoreData(new DataId(3), new byte[900], Owners());
+        Assert.Equal(200, manager.CurrentDiskCacheSize);
+
+        manager.ReserveData(pixelId, "viewer");
+        manager.ReserveData(frameId, "viewer");
+
+        Assert.Equal(new Pixel { Value = 3, Weight = 0.5 }, manager.GetData(pixelId, out _));
+        Assert.Equal(new ColorFrame(4, 1.5), manager.GetData(frameId, out _));
+    }
+
+    [Fact]
+    public void DiskBackedEntryReservedByTwoThreadsAtOnceIsLoadedOnce()
+    {
+        using var manager = CreateManager(1000);
+        var imageId = new DataId(1);
+        manager.AllocateData(imageId, 400, CacheBehavior.DiskBacked);
+        manager.StoreData(imageId, new[] { 1, 2, 3 }, Owners(("reader", new TaskExecutionTime(TaskPriority.Low, 1))));
+        manager.AllocateData(new DataId(2), 700);
+        manager.StoreData(new DataId(2), new byte[700], Owners(("reader", new TaskExecutionTime(TaskPriority.Low, 2))));
+        // Making room for the viewer's load evicts the other entry; the exporter's reservation
+        // comes in from another thread then, before the viewer's load reads the file.
+        manager.ReservedDataEvicted += (_, _) => Task.Run(() => manager.ReserveData(imageId, "exporter")).Wait();
+
+        manager.ReserveData(imageId, "viewer");
+
+        Assert.Equal(new[] { 1, 2, 3 }, manager.GetData(imageId, out _));
+        Assert.Equal((0, 400), (manager.CurrentDiskCacheSize, manager.CurrentStandardCacheSize));
+    }
+
+    [Fact]
     public void ReleasedBufferIsReusedForARequestItFits_ButNotWhenItIsTooLarge()
     {
         using var manager = CreateManager(1 << 20, 1 << 19);
@@ -68,6 +118,12 @@ public class MemoryManagerTests
         Assert.NotEqual(firstId, freshId);
         Assert.Equal(600, fresh!.Length);
         Assert.Equal(1600, manager.CurrentBufferCacheSize);
+
+        // Reserved again after its release, the buffer is in use and is not handed out.
+        manager.ReleaseBuffer(freshId);
+        manager.ReserveData(freshId, "viewer");
+        Assert.True(manager.AllocateBuffer(600, out var other, out _));
+        Assert.NotSame(fresh, other);
     }
 
     [Fact]

@@ -32,6 +32,9 @@ public class NumberTests
         Assert.False(Number.TryParseDoubleArithmetic("1--2", out _));
         Assert.False(Number.TryParseDoubleArithmetic("1+", out _));
         Assert.False(Number.TryParseIntArithmetic("1.5+1", out _));
+        // Beyond the range the sum is kept in.
+        Assert.False(Number.TryParseDoubleArithmetic("1e300", out _));
+        Assert.Equal("Value must be numeric or include +/- operators.", Number.ValidateArithmetic("NaN", "", 2));
         Assert.Throws<ArgumentException>(() => Number.ParseDouble("x"));
         Assert.Null(Number.ValidateArithmetic("2+3", "", 0, 0, 5));
         Assert.Equal("Value must be numeric or include +/- operators.", Number.ValidateArithmetic("2+", "", 0));

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
+using System.Diagnostics;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.LogManager;
@@ -112,6 +113,39 @@ public sealed class TaskOrchestratorTests : IDisposable
         Assert.False(result.IsSuccessful);
         Assert.EndsWith("failed. file missing", result.ErrorMessage);
         Assert.Equal(["broken"], _log);
+
+        // A task that throws fails the same way.
+        var throwing = Task("throwing", _ => throw new IOException("disk gone"));
+        orchestrator.AddPendingTask(throwing, "viewer", TaskPriority.High);
+        Assert.Equal("disk gone", orchestrator.WaitForTask(throwing.Id, 5000)?.ErrorMessage);
+    }
+
+    [Fact]
+    public void WaiterOfAReleasedTaskWakesWithoutAResult()
+    {
+        var orchestrator = Orchestrator(2);
+        var gate = GateTask();
+        orchestrator.AddPendingTask(gate, "viewer", TaskPriority.High);
+        new Thread(() => { Thread.Sleep(200); orchestrator.ReleaseTask(gate.Id, "viewer"); }).Start();
+        var waited = Stopwatch.StartNew();
+
+        Assert.Null(orchestrator.WaitForTask(gate.Id, 5000));
+        Assert.True(waited.ElapsedMilliseconds < 4000);
+    }
+
+    [Fact]
+    public void PrerequisiteGetsAnOwnerOfItsOwnThroughUpdatePriority()
+    {
+        var orchestrator = Orchestrator(2);
+        var source = Task("source", _ => { _gate.Wait(5000); return TaskResult.Success(41); });
+        var sum = Task("sum", null, source);
+        orchestrator.AddPendingTask(sum, "viewer", TaskPriority.Low);
+
+        orchestrator.UpdatePriority(source.Id, "exporter", TaskPriority.High);
+        _gate.Set();
+
+        Assert.NotNull(orchestrator.WaitForTask(sum.Id, 5000));
+        Assert.Equal(41, orchestrator.WaitForTask(source.Id, 5000)?.Data);
     }
 
     [Fact]

@@ -204,12 +204,13 @@ public static partial class ByteSerializer
 
       object deserializedObject;
 
-      // ...otherwise use the first constructor
-      if (constructor != null)
+      // ...otherwise use the first constructor; a struct that declares none starts from its default
+      // value
+      if (constructor != null || (type.IsValueType && type.GetConstructors().Length == 0))
       {
          // With a parameterless constructor, every field, including init-only backing fields, is
          // assigned by reflection below.
-         deserializedObject = constructor.Invoke(null);
+         deserializedObject = constructor?.Invoke(null) ?? Activator.CreateInstance(type)!;
       }
       else
       {
@@ -287,15 +288,24 @@ public static partial class ByteSerializer
    /// included. A type with no fields is unsupported.
    /// </summary>
    private static bool IsComplexType(Type t) => !t.IsPrimitive && !t.IsEnum && t != typeof(string) &&
-                                                t.GetFields(BindingFlags.NonPublic | BindingFlags.Public |
-                                                            BindingFlags.Instance).Length > 0;
+                                                GetComplexTypeFields(t).Count > 0;
 
    /// <summary>
-   /// Cached per type, so the field order stays fixed for the life of the process.
+   /// Cached per type, so the field order stays fixed for the life of the process. Each class of
+   /// the hierarchy gives its own fields, so the private fields of base classes are included.
    /// </summary>
    private static IImmutableList<FieldInfo> GetComplexTypeFields(Type type)
-      => ComplexTypeFieldsCache.GetOrAdd(type, t => t.GetFields(BindingFlags.NonPublic | BindingFlags.Public |
-                                                                BindingFlags.Instance).ToImmutableArray());
+      => ComplexTypeFieldsCache.GetOrAdd(type, t =>
+      {
+         var fields = ImmutableArray.CreateBuilder<FieldInfo>();
+         for (var declaringType = t; declaringType != null; declaringType = declaringType.BaseType)
+         {
+            fields.AddRange(declaringType.GetFields(BindingFlags.NonPublic | BindingFlags.Public |
+                                                    BindingFlags.Instance | BindingFlags.DeclaredOnly));
+         }
+
+         return fields.ToImmutable();
+      });
 
    #endregion
 }

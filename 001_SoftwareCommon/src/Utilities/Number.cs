@@ -177,8 +177,15 @@ public static class Number
             }
 
             // Summing in decimal keeps "0.1+0.2" at exactly 0.3, so the precision check passes.
-            // Values beyond the decimal range throw OverflowException instead of returning false.
-            convertedValue = (double)((decimal)convertedValue + (decimal)currentValue);
+            // Values beyond the decimal range, infinity and NaN make the text invalid.
+            try
+            {
+               convertedValue = (double)((decimal)convertedValue + (decimal)currentValue);
+            }
+            catch (OverflowException)
+            {
+               return false;
+            }
          }
       }
 

@@ -29,13 +29,16 @@ public class ScientificNotationConverter : IValueConverter {
         // "1.23e4".
         int exponent = (int)Math.Floor(Math.Log10(Math.Abs(number)));
         double mantissa = number / Math.Pow(10, exponent);
+        // Zeros are trimmed only after the culture's decimal separator, so a value that rounds up
+        // to 10 at precision 0 stays "10".
+        string Trim(string text) => precision > 0 ? text.TrimEnd('0').TrimEnd(culture.NumberFormat.NumberDecimalSeparator.ToCharArray()) : text;
 
         // Handle numbers that don't need scientific notation (magnitude between 1 and 10)
         if (exponent == 0) {
-            return number.ToString($"F{precision}").TrimEnd('0').TrimEnd('.');
+            return Trim(number.ToString($"F{precision}", culture));
         }
 
-        return $"{mantissa.ToString($"F{precision}").TrimEnd('0').TrimEnd('.')}e{exponent}";
+        return $"{Trim(mantissa.ToString($"F{precision}", culture))}e{exponent}";
     }
 
 

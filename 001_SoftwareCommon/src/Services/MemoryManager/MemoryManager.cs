@@ -624,6 +624,14 @@ public class MemoryManager : ModifiableObject, IDisposable
             if (cachedData.IsBuffer)
             {
                 _bufferCacheCleaningQueue.Remove(oldPriority);
+
+                // A buffer in use again leaves the reuse lists too, so AllocateBuffer cannot hand it
+                // out a second time.
+                if (_availableBuffers.TryGetValue(cachedData.Size, out var sizeQueue) && sizeQueue.Remove(oldPriority) && sizeQueue.Count == 0)
+                {
+                    _availableBuffers.Remove(cachedData.Size);
+                    _availableBufferSizes.Remove(cachedData.Size);
+                }
             }
             else
             {
@@ -650,6 +658,11 @@ public class MemoryManager : ModifiableObject, IDisposable
                 if (_bufferCacheCleaningQueue.Remove(oldPriority))
                 {
                     _bufferCacheCleaningQueue.Add(newPriority, dataId);
+
+                    // The reuse list is keyed by the same priority.
+                    var sizeQueue = _availableBuffers[cachedData.Size];
+                    sizeQueue.Remove(oldPriority);
+                    sizeQueue.Add(newPriority, dataId);
                 }
             }
             else
@@ -980,7 +993,13 @@ public class MemoryManager : ModifiableObject, IDisposable
 
         lock (cachedData.DataLock)
         {
-            using var accessor = cachedData.File!.CreateViewAccessor(0, cachedData.Size, MemoryMappedFileAccess.Read);
+            // Another reservation of the same entry may have loaded it in the meantime.
+            if (cachedData.File == null)
+            {
+                return;
+            }
+
+            using var accessor = cachedData.File.CreateViewAccessor(0, cachedData.Size, MemoryMappedFileAccess.Read);
 
             unsafe
             {
@@ -1004,16 +1023,21 @@ public class MemoryManager : ModifiableObject, IDisposable
             }
         }
 
-        if (cachedData.IsBuffer)
+        // The counters are shared with every allocation and release, so they change under the
+        // object lock.
+        lock (ObjectLock)
         {
-            CurrentBufferCacheSize += cachedData.Size;
-        }
-        else
-        {
-            CurrentStandardCacheSize += cachedData.Size;
-        }
+            if (cachedData.IsBuffer)
+            {
+                CurrentBufferCacheSize += cachedData.Size;
+            }
+            else
+            {
+                CurrentStandardCacheSize += cachedData.Size;
+            }
 
-        CurrentDiskCacheSize -= cachedData.Size;
+            CurrentDiskCacheSize -= cachedData.Size;
+        }
     }
 
     #endregion File Movement

@@ -215,9 +215,13 @@ public class TaskOrchestrator : IDisposable
             taskContext.Task.OnTaskReset(_memoryManager);
         }
 
-        // Waiters that already took this event from WaitForTask hold a disposed handle after this
-        // point.
-        taskContext.TaskCompleted.Dispose();
+        // Waiters that already took this event from WaitForTask are woken and find no result; the
+        // last of them disposes the event.
+        taskContext.TaskCompleted.Set();
+        if (taskContext.WaiterCount == 0)
+        {
+            taskContext.TaskCompleted.Dispose();
+        }
     }
 
     public void AddPendingTask(ITask task, string owner, TaskPriority priority)
@@ -632,7 +636,13 @@ public class TaskOrchestrator : IDisposable
         if (taskContext.Owners.Count > 0)
         {
             var ownerPriority = taskContext.Owners.Values.Max();
-            taskContext.Parents[null] = taskContext.Parents[null].WithPriority(ownerPriority);
+            // A task that was only a prerequisite, or whose owners were all released, gets its
+            // owners' entry, with its ordinal, when an owner comes.
+            if (!taskContext.Parents.TryGetValue(null, out var ownersExecutionTime))
+            {
+                ownersExecutionTime = new TaskExecutionTime(TaskPriority.None, ++_pendingCounter);
+            }
+            taskContext.Parents[null] = ownersExecutionTime.WithPriority(ownerPriority);
         }
         else
         {
@@ -718,6 +728,7 @@ public class TaskOrchestrator : IDisposable
     public DetailedTaskResult? WaitForTask(BaseUniqueId taskId, int timeout = Timeout.Infinite, CancellationToken cancellationToken = default)
     {
         ManualResetEventSlim mRE;
+        TaskContext taskContext;
         
         lock (_objectLock)
         {
@@ -727,28 +738,43 @@ public class TaskOrchestrator : IDisposable
                 return taskResult;
             }
             
-            if (!_tasks.TryGetValue(taskId, out var taskContext))
+            if (!_tasks.TryGetValue(taskId, out taskContext))
             {
                 throw new InvalidOperationException($"Task '{taskId}' was not submitted to the orchestrator. No result available and no task is pending or running.");
             }
             
             mRE = taskContext.TaskCompleted;
+            taskContext.WaiterCount++;
         }
 
-        // Waits outside the lock so completion handlers can still acquire it.
-        var waitHandleIndex = WaitHandle.WaitAny([mRE.WaitHandle, cancellationToken.WaitHandle], timeout);
-        if (waitHandleIndex == WaitHandle.WaitTimeout)
+        try
         {
-            return null;
+            // Waits outside the lock so completion handlers can still acquire it.
+            var waitHandleIndex = WaitHandle.WaitAny([mRE.WaitHandle, cancellationToken.WaitHandle], timeout);
+            if (waitHandleIndex == WaitHandle.WaitTimeout)
+            {
+                return null;
+            }
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return null;
+            }
+            
+            // Can still return null if the result was evicted in the meantime, in which case the
+            // task is requeued, or if the task was removed during the wait.
+            return GetTaskResult(taskId);
         }
-        if (cancellationToken.IsCancellationRequested)
+        finally
         {
-            return null;
+            lock (_objectLock)
+            {
+                // The last waiter disposes the event of a task that was removed during the wait.
+                if (--taskContext.WaiterCount == 0 && _tasks.GetValueOrDefault(taskId) != taskContext)
+                {
+                    mRE.Dispose();
+                }
+            }
         }
-        
-        // Can still return null if the result was evicted in the meantime; the task is then
-        // requeued.
-        return GetTaskResult(taskId);
     }
 
     /// <summary>
@@ -759,7 +785,7 @@ public class TaskOrchestrator : IDisposable
     {
         completedTasks = null;
         // A fresh event per call lets several waiters of one owner be woken independently.
-        var mRE = new ManualResetEventSlim(false);
+        using var mRE = new ManualResetEventSlim(false);
         
         lock (_objectLock)
         {
@@ -797,8 +823,8 @@ public class TaskOrchestrator : IDisposable
 
             lock (_objectLock)
             {
-                // The indexer throws if the owner released all its tasks during the wait.
-                completedTasks = _ownerToCompletedTasks[owner].ToImmutableHashSet();
+                // The owner may have released all its tasks during the wait.
+                completedTasks = _ownerToCompletedTasks.GetValueOrDefault(owner, []).ToImmutableHashSet();
                 return true;
             }
         }
@@ -1114,7 +1140,17 @@ public class TaskOrchestrator : IDisposable
     {
         try
         {
-            var result = task.Execute(prerequisitesResults, threadCount, _memoryManager, cancellationToken);
+            TaskResult result;
+            try
+            {
+                result = task.Execute(prerequisitesResults, threadCount, _memoryManager, cancellationToken);
+            }
+            catch (Exception exception)
+            {
+                // A task that throws fails like one that returns a failure, so its thread budget
+                // and its waiters are released.
+                result = TaskResult.Failure(exception.Message);
+            }
             lock (_objectLock)
             {
                 // Runs under the lock so the completion and the next scheduling round are not seen
@@ -1132,7 +1168,7 @@ public class TaskOrchestrator : IDisposable
 
     private void HandleTaskCompletion(BaseUniqueId taskId, TaskResult result, bool isCancelled)
     {
-        // After disposal the contexts are gone, and their events are already disposed.
+        // After disposal the contexts are gone, and their events are set or disposed.
         if (_isDisposed)
         {
             return;

@@ -269,12 +269,19 @@ public class TaskRunner : IDisposable
     public void Dispose()
     {
         // Cancelling first unblocks the wait in Run so the join below can succeed. If the thread
-        // is still running after one second, Dispose logs this and returns anyway.
+        // is still running after one second, Dispose logs this and returns anyway, leaving the
+        // event and the token source to the thread.
         _cancellationTokenSource.Cancel();
 
         // Check we terminate within a reasonable time.
         if (_runnerThread != null && !_runnerThread.Join(ThreadTerminationTimeoutMS))
+        {
             _logManager.Debug($"{nameof(TaskRunner)} '{_name}' main thread did not terminate in time.");
+            return;
+        }
+
+        _runnerThreadCompleted.Dispose();
+        _cancellationTokenSource.Dispose();
     }
 
     #endregion

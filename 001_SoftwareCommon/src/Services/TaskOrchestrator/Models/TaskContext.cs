@@ -64,6 +64,10 @@ internal class TaskContext
     public ManualResetEventSlim TaskCompleted { get; } = new(false);
 
 
+    /// <summary> The number of WaitForTask calls waiting on <see cref="TaskCompleted"/>. </summary>
+    public int WaiterCount { get; set; }
+
+
     /// <summary> Gets a flag indicating whether the task has been completed (or cancelled). </summary>
     public bool IsCompleted => TaskCompleted.IsSet;
 
