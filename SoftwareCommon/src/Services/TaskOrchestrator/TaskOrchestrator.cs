@@ -100,10 +100,10 @@ public class TaskOrchestrator : IDisposable
         _minThreadCountPerTask = Math.Max(1, (int)Math.Floor(this.MaxThreadCount * MinThreadCountPerTaskRatio));
         _maxThreadCountPerTask = Math.Max(_minThreadCountPerTask, (int)Math.Floor(this.MaxThreadCount * MaxThreadCountPerTaskRatio));
 
-        foreach (var tp in Enum.GetValues<TaskPriority>())
+        foreach (var priority in Enum.GetValues<TaskPriority>())
         {
-            _pendingTasksQueue[tp] = new SortedDictionary<TaskExecutionTime, BaseUniqueId>();
-            _pendingTaskBacklog[tp] = [];
+            _pendingTasksQueue[priority] = new SortedDictionary<TaskExecutionTime, BaseUniqueId>();
+            _pendingTaskBacklog[priority] = [];
         }
 
         _waitingTasksThread = new Thread(WaitingTasksThread)
@@ -702,8 +702,8 @@ public class TaskOrchestrator : IDisposable
                 {
                     // Each prerequisite inherits the parent's time, refined by its index, so the
                     // prerequisites of one parent are ordered among themselves.
-                    var pET = new TaskExecutionTime(taskContext.ExecutionTime, i);
-                    UpdatePrerequisitePriority(prerequisites[i], taskContext.Task.Id, pET);
+                    var prerequisiteExecutionTime = new TaskExecutionTime(taskContext.ExecutionTime, i);
+                    UpdatePrerequisitePriority(prerequisites[i], taskContext.Task.Id, prerequisiteExecutionTime);
                 }
             }
         }
@@ -727,7 +727,7 @@ public class TaskOrchestrator : IDisposable
 
     public DetailedTaskResult? WaitForTask(BaseUniqueId taskId, int timeout = Timeout.Infinite, CancellationToken cancellationToken = default)
     {
-        ManualResetEventSlim mRE;
+        ManualResetEventSlim taskCompleted;
         TaskContext taskContext;
         
         lock (_objectLock)
@@ -743,14 +743,14 @@ public class TaskOrchestrator : IDisposable
                 throw new InvalidOperationException($"Task '{taskId}' was not submitted to the orchestrator. No result available and no task is pending or running.");
             }
             
-            mRE = taskContext.TaskCompleted;
+            taskCompleted = taskContext.TaskCompleted;
             taskContext.WaiterCount++;
         }
 
         try
         {
             // Waits outside the lock so completion handlers can still acquire it.
-            var waitHandleIndex = WaitHandle.WaitAny([mRE.WaitHandle, cancellationToken.WaitHandle], timeout);
+            var waitHandleIndex = WaitHandle.WaitAny([taskCompleted.WaitHandle, cancellationToken.WaitHandle], timeout);
             if (waitHandleIndex == WaitHandle.WaitTimeout)
             {
                 return null;
@@ -771,7 +771,7 @@ public class TaskOrchestrator : IDisposable
                 // The last waiter disposes the event of a task that was removed during the wait.
                 if (--taskContext.WaiterCount == 0 && _tasks.GetValueOrDefault(taskId) != taskContext)
                 {
-                    mRE.Dispose();
+                    taskCompleted.Dispose();
                 }
             }
         }
@@ -785,7 +785,7 @@ public class TaskOrchestrator : IDisposable
     {
         completedTasks = null;
         // A fresh event per call lets several waiters of one owner be woken independently.
-        using var mRE = new ManualResetEventSlim(false);
+        using var anyTaskCompleted = new ManualResetEventSlim(false);
         
         lock (_objectLock)
         {
@@ -806,12 +806,12 @@ public class TaskOrchestrator : IDisposable
                 waitingOwners = [];
                 _waitingOwners[owner] = waitingOwners;
             }
-            waitingOwners.Add(mRE);
+            waitingOwners.Add(anyTaskCompleted);
         }
         
         try
         {
-            var waitHandleIndex = WaitHandle.WaitAny([mRE.WaitHandle, cancellationToken.WaitHandle], timeout);
+            var waitHandleIndex = WaitHandle.WaitAny([anyTaskCompleted.WaitHandle, cancellationToken.WaitHandle], timeout);
             if (waitHandleIndex == WaitHandle.WaitTimeout)
             {
                 return false;
@@ -834,7 +834,7 @@ public class TaskOrchestrator : IDisposable
             {
                 if (_waitingOwners.TryGetValue(owner, out var waitingOwners))
                 {
-                    waitingOwners.Remove(mRE);
+                    waitingOwners.Remove(anyTaskCompleted);
                     if (waitingOwners.Count == 0)
                     {
                         _waitingOwners.Remove(owner);
@@ -1007,7 +1007,7 @@ public class TaskOrchestrator : IDisposable
 
             var cannotExecute = false;
             TaskContext? cannotExecuteContext = null;
-            foreach (var (priority, sq) in _pendingTasksQueue)
+            foreach (var (priority, queue) in _pendingTasksQueue)
             {
                 if (cannotExecute)
                 {
@@ -1029,7 +1029,7 @@ public class TaskOrchestrator : IDisposable
                 var threadCount = (int)Math.Floor((double)MaxThreadCount / numberOfTasksAtPriority);
                 threadCount = Math.Min(Math.Max(threadCount, _minThreadCountPerTask), _maxThreadCountPerTask);
                 
-                while (sq.Count > 0)
+                while (queue.Count > 0)
                 {
                     if (_curThreadCount >= MaxThreadCount)
                     {
@@ -1045,12 +1045,12 @@ public class TaskOrchestrator : IDisposable
                         cannotExecute = true;
                         break;
                     }
-                    if (sq.Count == 0)
+                    if (queue.Count == 0)
                     {
                         break;
                     }
                     
-                    var (taskExecutionPriority, taskId) = sq.First();
+                    var (taskExecutionPriority, taskId) = queue.First();
 
                     // A backlog entry at or before the queue head may now be first, so the head is
                     // read again.
@@ -1106,11 +1106,11 @@ public class TaskOrchestrator : IDisposable
                         RemoveTaskFromQueue(taskId, taskContext);
                         
                         var cancellationTokenSource = new CancellationTokenSource();
-                        var t = new Task(() => ExecuteTask(task, prerequisitesResults, taskThreadCount, cancellationTokenSource.Token));
-                        var runningTaskContext = new RunningTaskContext(t, priority, taskThreadCount, cancellationTokenSource);
+                        var systemTask = new Task(() => ExecuteTask(task, prerequisitesResults, taskThreadCount, cancellationTokenSource.Token));
+                        var runningTaskContext = new RunningTaskContext(systemTask, priority, taskThreadCount, cancellationTokenSource);
                         _runningTasks.Add(task.Id, runningTaskContext);
                         _curThreadCount += taskThreadCount;
-                        SystemTaskUtils.Start(t);
+                        SystemTaskUtils.Start(systemTask);
                     }
                 }
             }
@@ -1261,11 +1261,11 @@ public class TaskOrchestrator : IDisposable
             }
         }
         
-        foreach (var t in runningTasks)
+        foreach (var runningTask in runningTasks)
         {
             // Cancelled outside the lock; the tasks' completion handlers return early because
             // _isDisposed is already set.
-            t.CancellationTokenSource.Cancel();
+            runningTask.CancellationTokenSource.Cancel();
         }
 
         _waitingTasksThread.Join(ThreadTerminationTimeoutMS);
