@@ -598,14 +598,14 @@ public class MemoryManager : ModifiableObject, IDisposable
                 _bufferCacheCleaningQueue.Add(newPriority, dataId);
 
                 // Add to available list
-                if (!_availableBuffers.TryGetValue(cachedData.Size, out var smallerQueue))
+                if (!_availableBuffers.TryGetValue(cachedData.Size, out var sizeQueue))
                 {
-                    smallerQueue = new SortedDictionary<CleaningPriority, BaseUniqueId>(CleaningPriorityComparer);
-                    _availableBuffers[cachedData.Size] = smallerQueue;
+                    sizeQueue = new SortedDictionary<CleaningPriority, BaseUniqueId>(CleaningPriorityComparer);
+                    _availableBuffers[cachedData.Size] = sizeQueue;
                     _availableBufferSizes.Add(cachedData.Size);
                 }
 
-                smallerQueue.Add(newPriority, dataId);
+                sizeQueue.Add(newPriority, dataId);
             }
             else
             {
@@ -696,7 +696,7 @@ public class MemoryManager : ModifiableObject, IDisposable
         do
         {
             var cachedDataToMove = new List<CachedData>();
-            var builder = ImmutableArray.CreateBuilder<BaseUniqueId>();
+            var evictedIds = ImmutableArray.CreateBuilder<BaseUniqueId>();
 
             try
             {
@@ -748,7 +748,7 @@ public class MemoryManager : ModifiableObject, IDisposable
                             {
                                 FreeData(id, cachedData, priority);
 
-                                builder.Add(id);
+                                evictedIds.Add(id);
                             }
 
                             _standardCacheCleaningQueue.Remove(priority);
@@ -791,11 +791,11 @@ public class MemoryManager : ModifiableObject, IDisposable
                 }
 
                 // Notify handlers after unlocking
-                if (builder.Count != 0)
+                if (evictedIds.Count != 0)
                 {
                     // The event is raised outside ObjectLock, so handlers can call back into this
                     // manager.
-                    ReservedDataEvicted?.Invoke(this, builder.ToImmutable());
+                    ReservedDataEvicted?.Invoke(this, evictedIds.ToImmutable());
                 }
             }
 
@@ -826,9 +826,7 @@ public class MemoryManager : ModifiableObject, IDisposable
                 break;
             }
 
-            var kvp = _bufferCacheCleaningQueue.First();
-            var priority = kvp.Key;
-            var id = kvp.Value;
+            var (priority, id) = _bufferCacheCleaningQueue.First();
 
             FreeData(id, priority: priority);
 
@@ -845,9 +843,7 @@ public class MemoryManager : ModifiableObject, IDisposable
                 break;
             }
 
-            var kvp = _standardCacheCleaningQueue.First();
-            var priority = kvp.Key;
-            var id = kvp.Value;
+            var (priority, id) = _standardCacheCleaningQueue.First();
 
             // The comparer sorts entries with no expected use time first. Once an entry with an
             // expected use time comes up, none of the later ones are free to drop here.
@@ -883,13 +879,13 @@ public class MemoryManager : ModifiableObject, IDisposable
             }
 
             // Remove from all queues
-            var smallerQueue = _availableBuffers[cachedData.Size];
+            var sizeQueue = _availableBuffers[cachedData.Size];
 
             // A buffer that is still in use is not in the reuse list, and then this removal does
             // nothing.
-            smallerQueue.Remove(priority);
+            sizeQueue.Remove(priority);
 
-            if (smallerQueue.Count == 0)
+            if (sizeQueue.Count == 0)
             {
                 _availableBuffers.Remove(cachedData.Size);
                 _availableBufferSizes.Remove(cachedData.Size);
