@@ -24,16 +24,14 @@ public class NegateConverter : IValueConverter
     /// </summary>
     private static object? Negate(object value)
     {
-        if (value is double)
+        if (value is double doubleValue)
         {
-            double val = (double)value;
-            return -val;
+            return -doubleValue;
         }
 
-        if (value is int)
+        if (value is int intValue)
         {
-            int val = (int)value;
-            return -val;
+            return -intValue;
         }
 
         return null;

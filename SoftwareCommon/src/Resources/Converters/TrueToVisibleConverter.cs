@@ -12,9 +12,8 @@ public class TrueToVisibleConverter : IValueConverter {
         var falseDefaultVisibility = Visibility.Collapsed;
         // A Visibility parameter replaces Collapsed as the result for false, null or non-bool
         // values.
-        if (parameter is Visibility parmVisibility) {
-            var visibility = parmVisibility;
-            falseDefaultVisibility = visibility;
+        if (parameter is Visibility parameterVisibility) {
+            falseDefaultVisibility = parameterVisibility;
         }
 
         return value is bool valueAsBool && valueAsBool ? Visibility.Visible : falseDefaultVisibility;

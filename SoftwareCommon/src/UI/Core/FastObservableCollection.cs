@@ -19,8 +19,6 @@ public class FastObservableCollection<T> : ObservableCollection<T>
     /// <param name="items"></param>
     public void AddRange(IList items)
     {
-        _ = Items.Count;
-
         // Items are written to the inner list, so no CollectionChanged event fires per item.
         // Listeners see nothing until the single Reset below. Each element is cast to T, so an
         // item of another type throws partway through, after earlier items were already added.
@@ -48,12 +46,9 @@ public class FastObservableCollection<T> : ObservableCollection<T>
             throw new ArgumentOutOfRangeException(nameof(index));
         }
 
-        List<T> itemsToBeRemoved = [];
-        int itemCount = Items.Count;
         // Start by removing the last item in the list so the observablecollection doesn't have an absolute fit about this
-        for (int i = itemCount - 1; i >= index; i--)
+        for (int i = Items.Count - 1; i >= index; i--)
         {
-            itemsToBeRemoved.Add(Items[i]);
             Items.RemoveAt(i);
         }
 
