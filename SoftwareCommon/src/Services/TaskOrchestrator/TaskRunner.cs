@@ -173,7 +173,7 @@ public class TaskRunner : IDisposable
     /// <param name="timeout"> Timeout (in milliseconds) to wait for the task to complete (or -1 to wait forever (default)).</param>
     /// <param name="cancellationToken"> The cancellation token to use. </param>
     /// <returns>True if the task has completed, false if the wait timed out or was cancelled through the cancellation token.</returns>
-    public bool WaitForCompletion(int timeout = -1, CancellationToken cancellationToken = default)
+    public bool WaitForCompletion(int timeout = Timeout.Infinite, CancellationToken cancellationToken = default)
     {
         // In case our thread was never created, we are done already
         if (_runnerThread?.IsAlive != true)
