@@ -15,19 +15,13 @@ internal class TaskContext
     /// <summary> The task that is being managed. </summary>
     public required ITask Task { get; init; }
 
-    // Indicates whether the task is in the pending tasks queue of the TaskOrchestrator. 
-
     /// <summary> Indicates whether the task is in the pending tasks queue of the TaskOrchestrator. </summary>
     public bool IsInPendingQueue { get; set; }
 
 
-    // Indicates whether the task is in the pending tasks backlog of the TaskOrchestrator.
-
     /// <summary> Indicates whether the task is in the pending tasks backlog of the TaskOrchestrator. </summary>
     public bool IsInPendingBacklog { get; set; }
 
-
-    // Returns the execution priority of the task.
 
     /// <summary> Gets the execution priority of the task.</summary>
     public TaskPriority Priority => ExecutionTime.Priority;
@@ -47,8 +41,6 @@ internal class TaskContext
     public TaskExecutionTime ExecutionTime { get; set; } = new(TaskPriority.None);
 
 
-    
-    // A dictionary of parent task ids and their execution times.
     
     /// <summary>
     /// A dictionary of parent task ids and their execution time.
