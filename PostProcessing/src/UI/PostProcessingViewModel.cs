@@ -65,11 +65,11 @@ namespace PostProcessing.UI
 
             var errors = ImageReaderUtils.FindReaderFor(selectedDirectory, out var imageReader);
 
-            // A non-null error list means no reader fits; each entry is formatted as "Item1:
-            // Item2" on its own line.
+            // A non-null error list means no reader fits; each entry is formatted as "reader name:
+            // reason" on its own line.
             if (errors != null)
             {
-                var errorMessage = errors.Aggregate(string.Empty, (current, error) => current + error.Item1 + ": " + error.Item2 + "\n");
+                var errorMessage = errors.Aggregate(string.Empty, (current, error) => current + error.ReaderName + ": " + error.Reason + "\n");
                 _services.PromptService.ShowError("No image reader found for the selected experiment directory.\n\n" + errorMessage);
                 return;
             }
