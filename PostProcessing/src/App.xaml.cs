@@ -54,7 +54,7 @@ namespace PostProcessing
 
             SettingsManager = new FileSettingsManager();
             
-            PromptService = new DialogPromptService("Image Viewer");
+            PromptService = new DialogPromptService(ApplicationName);
             
             SettingsDirectory = Path.Combine(Utils.GetExecutableDirectory(), "Settings");
         }
@@ -186,8 +186,7 @@ namespace PostProcessing
                 return;
             }
 
-            var apply = PromptService.AskYesNoQuestion("Do you want to close the application?");
-            if (apply == false)
+            if (!PromptService.AskYesNoQuestion("Do you want to close the application?"))
             {
                 e.Cancel = true;
                 return;
