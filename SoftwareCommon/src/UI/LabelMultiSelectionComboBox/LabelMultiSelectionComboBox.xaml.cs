@@ -112,17 +112,17 @@ public partial class LabelMultiSelectionComboBox : ItemsControl
         {
             // An absent collection is treated as empty because the Replace event args reject null
             // item lists.
-            var oldV = CustomItems ?? new ObservableCollection<CustomComboBoxItem>();
+            var oldItems = CustomItems ?? new ObservableCollection<CustomComboBoxItem>();
             // Unsubscribe before SetValue, since afterwards the getter returns the new collection.
             if (CustomItems != null) CustomItems.CollectionChanged -= CustomItems_CollectionChanged;
             SetValue(CustomItemsProperty, value);
             if (CustomItems != null) CustomItems.CollectionChanged += CustomItems_CollectionChanged;
-            var newV = CustomItems ?? new ObservableCollection<CustomComboBoxItem>();
+            var newItems = CustomItems ?? new ObservableCollection<CustomComboBoxItem>();
             // Reports the swap as a Replace so old items are unhooked and new ones hooked. The
             // constructor assigns through here, so XAML content items added later to the
             // collection are hooked by the CollectionChanged subscription.
             CustomItems_CollectionChanged(CustomItems,
-                new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, newV, oldV));
+                new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, newItems, oldItems));
         }
     }
 
@@ -179,14 +179,14 @@ public partial class LabelMultiSelectionComboBox : ItemsControl
             copy.Remove(model);
 
         var index = itemsSource.IndexOf(model);
-        var index2 = itemsSource.IndexOf(_previousSelected);
+        var previousIndex = itemsSource.IndexOf(_previousSelected);
         // A range needs both the clicked item and the anchor in ItemsSource. With the anchor at
         // index 2 and a click at 5, Shift adds items 2 to 5 (count 4) and Ctrl removes them,
         // including the item just toggled. Shift and Ctrl held together match neither branch.
-        if (index != -1 && index2 != -1)
+        if (index != -1 && previousIndex != -1)
         {
-            var start = Math.Min(index, index2);
-            var end = Math.Max(index, index2);
+            var start = Math.Min(index, previousIndex);
+            var end = Math.Max(index, previousIndex);
             var count = end - start + 1;
             if (Keyboard.Modifiers == ModifierKeys.Shift)
                 copy.AddRange(itemsSource.GetRange(start, count));
